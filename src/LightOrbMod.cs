@@ -372,7 +372,7 @@ namespace BigWalkLightOrbMod
             if (releasedEntry.OrbRigidbody != null)
             {
                 releasedEntry.OrbRigidbody.isKinematic = releasedEntry.WasKinematicBeforeTether;
-                releasedEntry.OrbRigidbody.useGravity = true;
+                releasedEntry.OrbRigidbody.useGravity = releasedEntry.WasGravityEnabledBeforeTether;
             }
 
             // The released orb gets its own dedicated line; destroying it here
