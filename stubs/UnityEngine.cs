@@ -104,17 +104,22 @@ namespace UnityEngine
         public override bool Equals(object other) => other is Object o && this == o;
         public override int GetHashCode() => Pointer.GetHashCode();
 
-        public static T[] FindObjectsOfType<T>() where T : Object => Engine.Objects.OfType<T>().Where(o => !o.Destroyed).ToArray();
+        public static T[] FindObjectsOfType<T>() where T : Object => Engine.Objects.OfType<T>().ToArray();
 
-        /// <summary>Destroys at once; a GameObject takes its components and children with it.</summary>
+        /// <summary>
+        /// Destroys at once, taking the object out of every list that holds it; a GameObject takes
+        /// its components and children with it.
+        /// </summary>
         public static void Destroy(Object obj)
         {
             if (obj == null) return;
             obj.Destroyed = true;
             Engine.Objects.Remove(obj);
+            if (obj is Component component) component.gameObject.Components.Remove(component);
             if (obj is MonoBehaviour behaviour) Engine.Send(behaviour, "OnDestroy");
             if (obj is GameObject go)
             {
+                go.transform.SetParent(null);
                 foreach (Transform child in go.transform.Children.ToArray()) Destroy(child.gameObject);
                 foreach (Component c in go.Components.ToArray()) Destroy(c);
             }
@@ -154,7 +159,7 @@ namespace UnityEngine
             return component;
         }
 
-        public T GetComponent<T>() where T : Component => Components.OfType<T>().FirstOrDefault(c => !c.Destroyed);
+        public T GetComponent<T>() where T : Component => Components.OfType<T>().FirstOrDefault();
     }
 
     public class Component : Object
@@ -171,7 +176,7 @@ namespace UnityEngine
         /// <summary>This object's components of type T, then its children's, depth first.</summary>
         public T[] GetComponentsInChildren<T>(bool includeInactive) where T : Component
         {
-            var found = new List<T>(gameObject.Components.OfType<T>().Where(c => !c.Destroyed));
+            var found = new List<T>(gameObject.Components.OfType<T>());
             foreach (Transform child in transform.Children) found.AddRange(child.GetComponentsInChildren<T>(includeInactive));
             return found.ToArray();
         }
