@@ -496,8 +496,9 @@ namespace BigWalkLightOrbMod
             // 3.5, that is 10.5 m/s² upward.
             _targetedPlayerRb.AddForce(Vector3.up * upwardPush, ForceMode.Acceleration);
 
-            // Clamp the downward speed; the limit scales with the number of tethered orbs.
-            float minVerticalSpeed = -(1.0f + activeOrbCount * LightOrbMod.TerminalDescentSpeedPerOrb.Value);
+            // Clamp the downward speed; each tethered orb takes TerminalDescentSpeedPerOrb off the
+            // limit, down to 1 m/s at the orb cap.
+            float minVerticalSpeed = -(1.0f + (LightOrbMod.MaxTetheredOrbs.Value - activeOrbCount) * LightOrbMod.TerminalDescentSpeedPerOrb.Value);
             Vector3 currentVel = _targetedPlayerRb.linearVelocity;
             if (currentVel.y < minVerticalSpeed)
             {

@@ -193,7 +193,7 @@ public class LightOrbModTests : IDisposable
         Assert.Equal((Engine.Gravity + 3 * 3.5f) * Engine.Step, player.linearVelocity.y, 4);
         player.linearVelocity = new Vector3(0f, -20f, 0f);
         Engine.Frame();
-        Assert.Equal(-(1f + 3 * 0.6f) + (Engine.Gravity + 3 * 3.5f) * Engine.Step, player.linearVelocity.y, 4);
+        Assert.Equal(-(1f + (8 - 3) * 0.6f) + (Engine.Gravity + 3 * 3.5f) * Engine.Step, player.linearVelocity.y, 4);
 
         for (int i = 0; i < 3; i++) Press(KeyCode.Alpha7, 0.1f);
         player.linearVelocity = new Vector3(0f, -20f, 0f);
