@@ -115,7 +115,8 @@ namespace BigWalkLightOrbMod
         private readonly List<TetheredOrb> _tetheredOrbs = new List<TetheredOrb>();
         /// <summary>
         /// Tethered props keyed by their native pointer. It must stay in step with _tetheredOrbs:
-        /// TetherOrb adds to both, and ReleaseMostRecentOrb removes from both. Otherwise a released
+        /// TetherOrb adds to both; ReleaseMostRecentOrb, and UpdateTetherPositionsAndStrings for a
+        /// destroyed buoy, remove from both. Otherwise a released
         /// buoy could never be re-collected, or a tethered one could be tethered twice.
         /// </summary>
         private readonly HashSet<System.IntPtr> _tetheredPropPointers = new HashSet<System.IntPtr>();
@@ -379,6 +380,7 @@ namespace BigWalkLightOrbMod
             // doesn't touch any other orb's line at all.
             if (releasedEntry.StringLine != null)
             {
+                Object.Destroy(releasedEntry.StringLine.sharedMaterial);
                 Object.Destroy(releasedEntry.StringLine.gameObject);
             }
 
@@ -409,7 +411,18 @@ namespace BigWalkLightOrbMod
             {
                 TetheredOrb entry = _tetheredOrbs[i];
                 Prop orbProp = entry.OrbProp;
-                if (orbProp == null || orbProp.gameObject == null) continue;
+                if (orbProp == null || orbProp.gameObject == null)
+                {
+                    // The buoy was destroyed (a scene load): its entry and string go with it.
+                    _tetheredOrbs.RemoveAt(i--);
+                    _tetheredPropPointers.Remove(orbProp.Pointer);
+                    if (entry.StringLine != null)
+                    {
+                        Object.Destroy(entry.StringLine.sharedMaterial);
+                        Object.Destroy(entry.StringLine.gameObject);
+                    }
+                    continue;
+                }
 
                 // Slot layout by list index. For i = 2 with the default values: angle 4.8 rad,
                 // radius 0.28 + 2 * 0.03 = 0.34 m, height 2 * 0.12 = 0.24 m above the bouquet
@@ -439,7 +452,8 @@ namespace BigWalkLightOrbMod
         private LineRenderer BuildStringLine()
         {
             GameObject lineObj = new GameObject("LightOrbTetherString");
-            // Each string outlives scene loads and is destroyed only when its orb is released.
+            // Each string outlives scene loads and is destroyed only when its orb is released or
+            // destroyed.
             Object.DontDestroyOnLoad(lineObj);
             LineRenderer line = lineObj.AddComponent<LineRenderer>();
             line.positionCount = 2;

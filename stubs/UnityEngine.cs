@@ -263,6 +263,7 @@ namespace UnityEngine
         public float endWidth { get; set; }
         public bool useWorldSpace { get; set; }
         public Material material { get; set; }
+        public Material sharedMaterial => material;
         public Color startColor { get; set; }
         public Color endColor { get; set; }
 
