@@ -315,8 +315,7 @@ namespace BigWalkLightOrbMod
                 if (prop == null || prop.gameObject == null) continue;
                 if (prop.gameObject.name.IndexOf("buoy", System.StringComparison.OrdinalIgnoreCase) < 0) continue;
 
-                System.IntPtr ptr = prop.Pointer;
-                if (_tetheredPropPointers.Contains(ptr)) continue;
+                if (_tetheredPropPointers.Contains(prop.Pointer)) continue;
                 // Props with an exclusiveHolder set are skipped.
                 if (prop.exclusiveHolder != null) continue;
 
