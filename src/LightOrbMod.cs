@@ -319,8 +319,8 @@ namespace BigWalkLightOrbMod
                 // Props with an exclusiveHolder set are skipped.
                 if (prop.exclusiveHolder != null) continue;
 
-                float dist = (prop.transform.position - playerPos).sqrMagnitude;
-                if (dist <= radiusSqr)
+                float distSqr = (prop.transform.position - playerPos).sqrMagnitude;
+                if (distSqr <= radiusSqr)
                 {
                     TetherOrb(prop);
                     if (_tetheredOrbs.Count >= LightOrbMod.MaxTetheredOrbs.Value) break;
